@@ -94,6 +94,13 @@ namespace Tests {
     public string Toast { get { Label t = Get<Label>("toastLbl"); return t.Visible ? t.Text : ""; } }
     public Stub.Screen Screen(string name) { return Server.ScreenOf(Agent(name).Id); }
 
+    /// <summary>The sidebar's rows as the user sees them: headers as text, cards as agent names.</summary>
+    public static List<string> Rows(SidebarView sb, bool headers) {
+      return Field<System.Collections.IList>(sb, "rows").Cast<object>().Where(r => Field<bool>(r, "Header") == headers)
+        .Select(r => headers ? Field<string>(r, "Text") : Field<Agent>(r, "A").Name).ToList();
+    }
+    public Panel Body { get { return Get<Panel>("sideBody"); } }
+
     public void Select(string name) {
       Call("SelectAgent", Agent(name).Id);
       Until(() => !Get<bool>("fetchingMsgs"));
