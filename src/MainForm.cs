@@ -647,8 +647,8 @@ namespace QualeNex {
             screen.MouseWheel += (s, e) => { if (!takeover) return; Point p = screen.ToRemote(e.Location); if (p.X >= 0) SendInput(J.N("kind", "scroll", "x", p.X, "y", p.Y, "dy", e.Delta < 0 ? 1 : -1)); };
             screen.KeyDown += OnScreenKeyDown;
             screen.KeyPress += OnScreenKeyPress;
-            frame.Controls.Add(screen);
             frame.Controls.Add(screenState);
+            frame.Controls.Add(screen);
 
             // Control pill and quick tools
             Panel bottom = new Panel { Dock = DockStyle.Bottom, Height = 118, BackColor = Color.FromArgb(244, 245, 248) };

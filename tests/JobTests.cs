@@ -206,6 +206,8 @@ namespace Tests {
         Harness.Click(h.Get<Pill>("compBtn"));
         Assert.True(h.Get<Label>("screenState").Visible);
         Assert.StartsWith("😴", h.Get<Label>("screenState").Text);
+        Label state = h.Get<Label>("screenState");
+        Assert.Same(state, state.Parent.GetChildAtPoint(new Point(state.Width / 2, state.Height / 2)));
         Harness.Click(h.Get<Label>("screenState"));
         h.Until(() => h.Get<ScreenBox>("screen").Image != null && !h.Get<Label>("screenState").Visible);
         Image first = h.Get<ScreenBox>("screen").Image;
