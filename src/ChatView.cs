@@ -195,7 +195,7 @@ namespace QualeNex {
       Graphics g = e.Graphics;
       g.SmoothingMode = SmoothingMode.AntiAlias;
       // The corners outside the rounded shape are painted in the parent's colour so they blend in.
-      using (SolidBrush b = new SolidBrush(Parent != null ? Parent.BackColor : T.Bg)) g.FillRectangle(b, ClientRectangle);
+      T.ParentBack(this, g);
       using (GraphicsPath path = T.Round(new RectangleF(0, 0, Width - 1, Height - 1), 18))
       using (LinearGradientBrush gb = new LinearGradientBrush(ClientRectangle, Color.FromArgb(205, 214, 232), Color.FromArgb(159, 176, 207), 60f))
         g.FillPath(gb, path);
