@@ -204,11 +204,11 @@ namespace Tests {
         h.Call("LoadTeam");
         h.Until(() => h.Active.ComputerState == "exited");
         Harness.Click(h.Get<Pill>("compBtn"));
-        Assert.True(h.Get<Label>("screenState").Visible);
-        Assert.StartsWith("😴", h.Get<Label>("screenState").Text);
         Label state = h.Get<Label>("screenState");
+        Assert.True(state.Visible);
+        Assert.StartsWith("😴", state.Text);
         Assert.Same(state, state.Parent.GetChildAtPoint(new Point(state.Width / 2, state.Height / 2)));
-        Harness.Click(h.Get<Label>("screenState"));
+        Harness.Click(state);
         h.Until(() => h.Get<ScreenBox>("screen").Image != null && !h.Get<Label>("screenState").Visible);
         Image first = h.Get<ScreenBox>("screen").Image;
         h.Until(() => h.Get<ScreenBox>("screen").Image != first, 3000);
