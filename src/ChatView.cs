@@ -25,6 +25,7 @@ namespace QualeNex {
       anim.Interval = 350; anim.Tick += delegate { if (Typing) { typingPhase = (typingPhase + 1) % 3; Invalidate(); } };
       anim.Start();
     }
+    protected override void Dispose(bool disposing) { if (disposing) anim.Dispose(); base.Dispose(disposing); }
 
     public void SetMessages(List<Msg> list, bool stickBottom) {
       // Checked before the new layout, so a reader within 120 pixels of the old bottom follows new
@@ -61,9 +62,9 @@ namespace QualeNex {
           if (!string.IsNullOrEmpty(m.Action)) {
             float h = 26;
             if (m.Expanded) {
-              // The expanded record is measured with the same text and flags used to draw it, so
-              // the box fits the output.
-              Size os = TextRenderer.MeasureText(g, ActText(m), T.FS, new Size(maxBub - 24, int.MaxValue), TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
+              // The expanded record is measured with the same text, width and flags used to draw
+              // it, so the box fits the output.
+              Size os = TextRenderer.MeasureText(g, ActText(m), T.FS, new Size((int)(maxBub * 0.9f) - 24, int.MaxValue), TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
               h += os.Height + 10;
             }
             m.ActRect = new RectangleF(left, y, maxBub * 0.9f, h);
@@ -130,7 +131,7 @@ namespace QualeNex {
         using (GraphicsPath path = T.Round(b, 18)) {
           if (user) using (SolidBrush br = new SolidBrush(ac)) g.FillPath(br, path);
           else {
-            g.FillPath(m.Sender == "agent" ? new SolidBrush(Color.FromArgb(251, 251, 253)) : Brushes.White, path);
+            using (SolidBrush br = new SolidBrush(m.Sender == "agent" ? Color.FromArgb(251, 251, 253) : Color.White)) g.FillPath(br, path);
             using (Pen p = new Pen(T.Line)) { if (m.Sender == "agent") p.DashStyle = DashStyle.Dash; g.DrawPath(p, path); }
           }
         }

@@ -210,10 +210,10 @@ namespace QualeNex {
         void Ui(Action a) { if (IsDisposed) return; try { BeginInvoke(a); } catch { } }
         void Bg(Action work, Action<Exception> fail) {
             ThreadPool.QueueUserWorkItem(_ => {
-                // An auth failure on any background call routes to a single re-login on the UI
-                // thread. Other errors go to the optional fail callback. When fail is null they
-                // are silently dropped.
-                try { work(); } catch (AuthException) { Ui(Relogin); } catch (Exception ex) { if (fail != null) Ui(() => fail(ex)); }
+                // Every error goes to the optional fail callback, so busy flags are cleared; when
+                // fail is null it is silently dropped. An auth failure then also routes to a
+                // single re-login on the UI thread, so the team load does not toast it.
+                try { work(); } catch (AuthException ex) { Ui(() => { if (fail != null) fail(ex); Relogin(); }); } catch (Exception ex) { if (fail != null) Ui(() => fail(ex)); }
             });
         }
         /// <summary>
@@ -265,7 +265,7 @@ namespace QualeNex {
                     // typed text on every ten-second team refresh.
                     if (panelMode == "profile" && !sideBody.ContainsFocus) BuildProfile();
                 });
-            }, ex => Toast("خطا در دریافت تیم: " + ex.Message));
+            }, ex => { if (!(ex is AuthException)) Toast("خطا در دریافت تیم: " + ex.Message); });
         }
 
         /// <summary>
@@ -431,7 +431,8 @@ namespace QualeNex {
         /// </summary>
         void BuildProfile() {
             Agent a = Active; if (a == null || team == null) return;
-            sideBody.SuspendLayout(); sideBody.Controls.Clear();
+            // The old cards are disposed, not only removed, so a refresh frees their handles.
+            sideBody.SuspendLayout(); foreach (Control c in sideBody.Controls.Cast<Control>().ToList()) c.Dispose();
             FlowLayoutPanel col = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(16, 14, 16, 16), BackColor = T.Panel };
             // 52 pixels allows for the 16-pixel padding on each side plus room for the vertical
             // scrollbar. A 380-pixel panel gives 328-pixel cards.
@@ -447,6 +448,7 @@ namespace QualeNex {
             if (a.HasComputer) {
                 Card cc = new Card(null, cw, 68); cc.Cursor = Cursors.Hand;
                 PictureBox th = new PictureBox { Bounds = new Rectangle(cw - 104, 10, 90, 48), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.FromArgb(214, 221, 235) };
+                th.Disposed += (s, e) => { if (th.Image != null) th.Image.Dispose(); };
                 Label cn = new Label { Text = "کامپیوتر " + a.Name, Font = T.FB, AutoSize = false, TextAlign = ContentAlignment.MiddleRight, Bounds = new Rectangle(14, 12, cw - 128, 22), RightToLeft = RightToLeft.Yes, BackColor = Color.White };
                 Label cs = new Label { Text = a.ComputerModeLabel + " • " + StateLabel(a.ComputerState), ForeColor = T.Muted, Font = T.FS, AutoSize = false, TextAlign = ContentAlignment.MiddleRight, Bounds = new Rectangle(14, 34, cw - 128, 20), RightToLeft = RightToLeft.Yes, BackColor = Color.White };
                 cc.Controls.AddRange(new Control[] { th, cn, cs });
@@ -454,13 +456,14 @@ namespace QualeNex {
                 cc.Click += open; th.Click += open; cn.Click += open; cs.Click += open;
                 col.Controls.Add(cc);
                 // The thumbnail is fetched only for a running computer. Errors are ignored, and
-                // the image is set only if the card still exists after the panel was rebuilt.
+                // the image is set only if the card still exists after the panel was rebuilt,
+                // else it is disposed.
                 if (a.ComputerState == "running") {
                     string aid = a.Id;
                     Bg(() => {
                         byte[] jpg = Api.Bytes("/api/dot/desktop/frame.jpg?agent=" + Uri.EscapeDataString(aid));
                         Image img = Image.FromStream(new MemoryStream(jpg));
-                        Ui(() => { if (!th.IsDisposed) th.Image = img; });
+                        Ui(() => { if (!th.IsDisposed) th.Image = img; else img.Dispose(); });
                     }, null);
                 }
             }
@@ -916,7 +919,7 @@ namespace QualeNex {
                 }, ex => { create.Enabled = true; create.Text = "ساخت ایجنت"; MessageBox.Show(f, ex.Message); });
             };
             f.Controls.AddRange(new Control[] { av, name, role, cat, model, colors, compSeg, plan, osImg, andSeg, create });
-            f.ShowDialog(this);
+            using (f) f.ShowDialog(this);
         }
 
         // ─── Vault ───
@@ -983,7 +986,7 @@ namespace QualeNex {
             nc.Controls.AddRange(new Control[] { vt, vu, vn, vp, save });
             f.Controls.AddRange(new Control[] { note, lv, go, del, nc });
             reload();
-            f.ShowDialog(this);
+            using (f) f.ShowDialog(this);
         }
 
         void ShowCalsazaIdDialog() {

@@ -70,8 +70,9 @@ namespace QualeNex {
     protected override void OnMouseMove(MouseEventArgs e) {
       int i = HitRow(e.Location);
       if (i != hoverIdx) { hoverIdx = i; Invalidate(); }
-      // The lead block shows a hand only while some of it is still scrolled into view.
-      bool clickable = (i >= 0 && !rows[i].Header) || (primaryRect.Contains(e.X, e.Y + scroll) && scroll < 112);
+      // The lead block, when there is one, shows a hand only while some of it is still scrolled
+      // into view.
+      bool clickable = (i >= 0 && !rows[i].Header) || (primary != null && primaryRect.Contains(e.X, e.Y + scroll) && scroll < 112);
       Cursor = clickable ? Cursors.Hand : Cursors.Default;
     }
     protected override void OnMouseLeave(EventArgs e) { hoverIdx = -1; Invalidate(); }

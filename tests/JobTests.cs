@@ -112,7 +112,7 @@ namespace Tests {
         Assert.Equal("کاوه", h.Chat[0].FromName);
 
         h.Select("سارا");
-        h.Send("ls");
+        h.Send(string.Join(" ", Enumerable.Repeat("ls -la /home/sara/reports", 30)));
         h.Until(() => h.Chat.Any(m => !string.IsNullOrEmpty(m.Action)));
         Assert.Equal("computer", h.Get<string>("panelMode"));
         var chat = h.Get<ChatView>("chat");
@@ -120,6 +120,9 @@ namespace Tests {
         Func<MouseEventArgs> at = () => new MouseEventArgs(MouseButtons.Left, 1, (int)rec.ActRect.X + 20, (int)rec.ActRect.Y + 10 - Harness.Field<int>(chat, "scroll"), 0);
         Harness.Invoke(chat, "OnMouseClick", at());
         Assert.True(rec.Expanded);
+        // The output, drawn 24 pixels narrower than the record, fits the 30 pixels less than its height.
+        Size drawn = TextRenderer.MeasureText("$ " + rec.Action + "\r\n\r\n" + rec.Output, T.FS, new Size((int)rec.ActRect.Width - 24, int.MaxValue), TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
+        Assert.True(drawn.Height <= rec.ActRect.Height - 30, drawn.Height + " > " + (rec.ActRect.Height - 30));
         Harness.Invoke(chat, "OnMouseClick", at());
         Assert.False(rec.Expanded);
       }
@@ -165,6 +168,11 @@ namespace Tests {
         Harness.Click(h.Get<Pill>("profBtn"));
         Assert.Equal("profile", h.Get<string>("panelMode"));
         h.Until(() => Harness.All(h.Body).OfType<PictureBox>().Any(p => p.Image != null));
+        Control cards = h.Body.Controls[0];
+        h.Call("LoadTeam");
+        h.Until(() => h.Body.Controls[0] != cards);
+        Assert.True(cards.IsDisposed);
+        Assert.Single(h.Body.Controls);
         Harness.Click(Harness.Pill(h.Body, "اندروید مشترک"));
         h.Until(() => Harness.All(h.Body).OfType<Label>().Any(l => l.Text.StartsWith("دستگاه اندرویدی وصل نیست")));
         ComboBox model = Harness.All(h.Body).OfType<ComboBox>().First();
@@ -211,6 +219,12 @@ namespace Tests {
         Harness.Click(state);
         h.Until(() => h.Get<ScreenBox>("screen").Image != null && !h.Get<Label>("screenState").Visible);
         Image first = h.Get<ScreenBox>("screen").Image;
+        h.Until(() => h.Get<ScreenBox>("screen").Image != first, 3000);
+        // A session that expires while frames stream: after signing in again they stream on.
+        Api.Token = "expired";
+        h.OnDialog(f => { SignIn(f, "demo", "secret"); return true; });
+        h.Until(() => Api.Token != "expired" && !h.Get<bool>("relogging"));
+        first = h.Get<ScreenBox>("screen").Image;
         h.Until(() => h.Get<ScreenBox>("screen").Image != first, 3000);
         Harness.Click(Harness.Pill(h.Form, "✕"));
         Assert.Null(h.Get<ScreenBox>("screen"));
