@@ -60,14 +60,14 @@ namespace QualeNex {
           m.Bubble = new RectangleF(bx, y, bw, bh);
           y += bh + 4;
           if (!string.IsNullOrEmpty(m.Action)) {
-            float h = 26;
+            float h = 26, w = maxBub * 0.9f;
             if (m.Expanded) {
               // The expanded record is measured with the same text, width and flags used to draw
               // it, so the box fits the output.
-              Size os = TextRenderer.MeasureText(g, ActText(m), T.FS, new Size((int)(maxBub * 0.9f) - 24, int.MaxValue), TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
+              Size os = TextRenderer.MeasureText(g, ActText(m), T.FS, new Size((int)w - 24, int.MaxValue), TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
               h += os.Height + 10;
             }
-            m.ActRect = new RectangleF(left, y, maxBub * 0.9f, h);
+            m.ActRect = new RectangleF(left, y, w, h);
             y += h + 4;
           } else m.ActRect = RectangleF.Empty;
           y += 18; // فضا برای زمان
