@@ -32,13 +32,13 @@ namespace QualeNex {
       // messages.
       bool wasBottom = scroll >= contentH - Height - 120;
       Messages = list;
-      Layout2();
+      LayoutMessages();
       if (stickBottom || wasBottom) ScrollToBottom();
       Invalidate();
     }
     public void ScrollToBottom() { scroll = Math.Max(0, contentH - Height); Invalidate(); }
 
-    void Layout2() {
+    void LayoutMessages() {
       // Messages sit in a centred column at most 820 wide; bubbles take up to 78% of it, e.g. 820
       // gives 639.
       int col = Math.Min(820, Width - 40);
@@ -89,12 +89,12 @@ namespace QualeNex {
     /// Skips layout while the control is too narrow to hold the column, then clamps scroll to the
     /// new content.
     /// </summary>
-    protected override void OnResize(EventArgs e) { base.OnResize(e); if (Width > 50) { Layout2(); scroll = Math.Max(0, Math.Min(scroll, contentH - Height)); } }
+    protected override void OnResize(EventArgs e) { base.OnResize(e); if (Width > 50) { LayoutMessages(); scroll = Math.Max(0, Math.Min(scroll, contentH - Height)); } }
     protected override void OnMouseWheel(MouseEventArgs e) { scroll = Math.Max(0, Math.Min(Math.Max(0, contentH - Height), scroll - e.Delta)); Invalidate(); }
     protected override void OnMouseClick(MouseEventArgs e) {
       PointF p = new PointF(e.X, e.Y + scroll);
       // Toggling a record changes its height, so everything below is laid out again.
-      foreach (var m in Messages) if (!m.ActRect.IsEmpty && m.ActRect.Contains(p)) { m.Expanded = !m.Expanded; Layout2(); Invalidate(); return; }
+      foreach (var m in Messages) if (!m.ActRect.IsEmpty && m.ActRect.Contains(p)) { m.Expanded = !m.Expanded; LayoutMessages(); Invalidate(); return; }
     }
     protected override void OnMouseMove(MouseEventArgs e) {
       PointF p = new PointF(e.X, e.Y + scroll);
