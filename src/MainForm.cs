@@ -77,7 +77,6 @@ namespace QualeNex {
             Panel rail = new Panel { Dock = DockStyle.Top, Height = 56, BackColor = T.Panel };
             search = new TextBox { BorderStyle = BorderStyle.None, BackColor = T.Soft, Font = T.F, RightToLeft = RightToLeft.Yes };
             Panel searchWrap = new Panel { BackColor = T.Soft, Bounds = new Rectangle(58, 12, 228, 34) };
-            searchWrap.Paint += (s, e) => { };
             search.Bounds = new Rectangle(10, 8, 208, 20);
             searchWrap.Controls.Add(search);
             SetCue(search, "جستجوی ایجنت…");
@@ -361,8 +360,7 @@ namespace QualeNex {
             // since switched to another agent.
             string agentId = a.Id;
             Bg(() => {
-                var m = J.N("agent_id", agentId, "message", text);
-                var r = Api.Post("/api/dot/team/chat", m, 120000);
+                var r = Api.Post("/api/dot/team/chat", J.N("agent_id", agentId, "message", text), 120000);
                 var res = J.O(r, "result");
                 Ui(() => {
                     sending = false; sendBtn.Enabled = true; chat.Typing = false;
@@ -499,7 +497,7 @@ namespace QualeNex {
             string[] akeys = { "none", "shared", "dedicated" };
             Card ca = new Card("اندروید", cw, string.IsNullOrEmpty(a.AndroidNote) ? 84 : 128);
             FlowLayoutPanel aseg = new FlowLayoutPanel { Bounds = new Rectangle(10, 30, cw - 20, 44), BackColor = Color.White, RightToLeft = RightToLeft.Yes };
-            foreach (string k in akeys) { string kk = k; aseg.Controls.Add(Seg(J.S(amodes, kk), null, a.AndroidMode == kk, (cw - 20) / 3 - 8, () => UpdateAgent(J.N("android_mode", kk), "ذخیره شد"))); }
+            foreach (string k in akeys) aseg.Controls.Add(Seg(J.S(amodes, k), null, a.AndroidMode == k, (cw - 20) / 3 - 8, () => UpdateAgent(J.N("android_mode", k), "ذخیره شد")));
             ca.Controls.Add(aseg);
             if (!string.IsNullOrEmpty(a.AndroidNote)) ca.Controls.Add(new Label { Text = a.AndroidNote, ForeColor = T.Warn, Font = T.FS, AutoSize = false, Bounds = new Rectangle(12, 78, cw - 24, 44), RightToLeft = RightToLeft.Yes, BackColor = Color.White });
             col.Controls.Add(ca);
@@ -778,8 +776,7 @@ namespace QualeNex {
         /// the effect shows without waiting for the next tick.
         /// </summary>
         void SendInput(Dictionary<string, object> body) {
-            string aid = activeId;
-            body["agent_id"] = aid;
+            body["agent_id"] = activeId;
             Bg(() => { Api.Post("/api/dot/desktop/input", body, 15000); Ui(() => FetchFrame()); }, null);
         }
 
@@ -826,8 +823,7 @@ namespace QualeNex {
 
         // ─── Dialogs ───
         Form Dialog(string title, int w, int h) {
-            Form f = new Form { Text = title, Size = new Size(w, h), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, BackColor = Color.White, Font = T.F, RightToLeft = RightToLeft.Yes, RightToLeftLayout = true, ShowInTaskbar = false, Icon = this.Icon };
-            return f;
+            return new Form { Text = title, Size = new Size(w, h), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, BackColor = Color.White, Font = T.F, RightToLeft = RightToLeft.Yes, RightToLeftLayout = true, ShowInTaskbar = false, Icon = this.Icon };
         }
         Label L(string t, int x, int y, int w) { return new Label { Text = t, Font = T.FB, ForeColor = Color.FromArgb(80, 80, 92), Location = new Point(x, y), Size = new Size(w, 20) }; }
 
@@ -858,10 +854,9 @@ namespace QualeNex {
             f.Controls.Add(L("رنگ", 20, 220, 200));
             FlowLayoutPanel colors = new FlowLayoutPanel { Location = new Point(20, 242), Size = new Size(500, 36) };
             foreach (string c in palette) {
-                string cc = c;
                 Panel sw = new Panel { Size = new Size(28, 28), Margin = new Padding(4), Cursor = Cursors.Hand, BackColor = Color.White };
-                sw.Paint += (s, e) => { e.Graphics.SmoothingMode = SmoothingMode.AntiAlias; using (SolidBrush b = new SolidBrush(T.Hex(cc))) e.Graphics.FillEllipse(b, 2, 2, 23, 23); if (cc == color) using (Pen p = new Pen(T.Text, 2f)) e.Graphics.DrawEllipse(p, 1, 1, 25, 25); };
-                sw.Click += (s, e) => { color = cc; av.AColor = T.Hex(cc); av.Invalidate(); foreach (Control ch in colors.Controls) ch.Invalidate(); };
+                sw.Paint += (s, e) => { e.Graphics.SmoothingMode = SmoothingMode.AntiAlias; using (SolidBrush b = new SolidBrush(T.Hex(c))) e.Graphics.FillEllipse(b, 2, 2, 23, 23); if (c == color) using (Pen p = new Pen(T.Text, 2f)) e.Graphics.DrawEllipse(p, 1, 1, 25, 25); };
+                sw.Click += (s, e) => { color = c; av.AColor = T.Hex(c); av.Invalidate(); foreach (Control ch in colors.Controls) ch.Invalidate(); };
                 colors.Controls.Add(sw);
             }
             f.Controls.Add(L("کامپیوتر", 20, 288, 200));
@@ -882,7 +877,7 @@ namespace QualeNex {
             Action renderComp = null;
             renderComp = () => {
                 compSeg.Controls.Clear();
-                for (int i = 0; i < cmKeys.Length; i++) { string k = cmKeys[i]; compSeg.Controls.Add(Seg(J.S(cm, k), cmDesc[i], comp == k, 244, () => { comp = k; renderComp.Invoke(); })); }
+                for (int i = 0; i < cmKeys.Length; i++) { string k = cmKeys[i]; compSeg.Controls.Add(Seg(J.S(cm, k), cmDesc[i], comp == k, 244, () => { comp = k; renderComp(); })); }
                 // Plan and OS image pickers only matter for a dedicated computer.
                 plan.Visible = osImg.Visible = comp == "dedicated";
             };
@@ -892,8 +887,8 @@ namespace QualeNex {
             var am = J.O(team, "android_modes");
             string[] amKeys = { "none", "shared", "dedicated" };
             Action renderAnd = null;
-            renderAnd = () => { andSeg.Controls.Clear(); foreach (string k in amKeys) { string kk = k; andSeg.Controls.Add(Seg(J.S(am, kk), null, android == kk, 160, () => { android = kk; renderAnd.Invoke(); })); } };
-            renderAnd.Invoke();
+            renderAnd = () => { andSeg.Controls.Clear(); foreach (string k in amKeys) andSeg.Controls.Add(Seg(J.S(am, k), null, android == k, 160, () => { android = k; renderAnd(); })); };
+            renderAnd();
             Pill create = Pill.Dark("ساخت ایجنت", 500, 42);
             create.Location = new Point(20, 546);
             create.Click += (s, e) => {
@@ -970,7 +965,7 @@ namespace QualeNex {
             };
             Card nc = new Card("افزودن رمز جدید", 545, 150);
             nc.Location = new Point(20, 336);
-            TextBox vt = new TextBox { Location = new Point(276, 34), Size = new Size(255, 26) }; vt.Text = "";
+            TextBox vt = new TextBox { Location = new Point(276, 34), Size = new Size(255, 26) };
             TextBox vu = new TextBox { Location = new Point(12, 34), Size = new Size(255, 26), RightToLeft = RightToLeft.No };
             TextBox vn = new TextBox { Location = new Point(276, 70), Size = new Size(255, 26), RightToLeft = RightToLeft.No };
             TextBox vp = new TextBox { Location = new Point(12, 70), Size = new Size(255, 26), UseSystemPasswordChar = true, RightToLeft = RightToLeft.No };
